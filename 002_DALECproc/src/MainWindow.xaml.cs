@@ -10,7 +10,6 @@ using System.Windows.Controls.Primitives;
 using Microsoft.Win32;
 
 using DALECproc.Model;
-using DALECproc.Utility;
 using DALECproc.Views;
 
 namespace DALECproc

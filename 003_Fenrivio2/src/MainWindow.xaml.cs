@@ -34,7 +34,7 @@ namespace Fenrivio2
         {
             // Any state other than Closed counts as connected, including states part way through
             // opening or closing.
-            if (FenrivioUnit.Instance.ConnectionState != FenrivioConnectionState.Closed)
+            if (FenrivioUnit.Instance.ConnectionState != FenrivioConnectionState.Disconnected)
             {
                 var result = MessageBox.Show("You should disconnect before closing DALECview. Are you sure you want to exit?\r\n\r\nPress Yes to exit anyway or No to cancel.",
                                              "Still connected",

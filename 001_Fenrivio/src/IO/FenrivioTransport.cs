@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using Fenrivio.Util;
@@ -45,6 +46,7 @@ namespace Fenrivio.IO
         /// these tokens; without this a reader would block forever waiting for a prompt's newline.
         /// </summary>
         private static string[] LineBreakTokens = new[] { "FENRIVIO login:", "Password:", "! $", "> ", "/ #", "/usr/fenrivio $ ", "~ $" };
+        private static int LongestToken = LineBreakTokens.Max(token => token.Length);
         private StringBuilder sb = new StringBuilder();
         private bool isDisposed;
         private Queue<string> lines = new Queue<string>();
@@ -343,9 +345,9 @@ namespace Fenrivio.IO
                     last = c;
                     sb.Append(c);
 
-                    // Tokens are checked only while the line is under 15 chars, so a prompt text
-                    // inside a longer line does not split it.
-                    if (sb.Length < 15)
+                    // Tokens are checked only while the line is no longer than the longest token, so a
+                    // prompt text inside a longer line does not split it.
+                    if (sb.Length <= LongestToken)
                     {
                         foreach (string token in LineBreakTokens)
                         {

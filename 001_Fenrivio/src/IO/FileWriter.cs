@@ -153,7 +153,7 @@ namespace Fenrivio.IO
                             return;
                         }
 
-                        fileWriter.WriteLine("DorvaLor FENRIVIO");
+                        fileWriter.WriteLine("Contoso Instruments FENRIVIO");
                         fileWriter.WriteLine("FENRIVIO Serial Number: {0}", FenrivioUnit.Instance.SerialNumber);
                         fileWriter.WriteLine();
                         fileWriter.Write(header);

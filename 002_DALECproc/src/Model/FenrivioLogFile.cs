@@ -76,7 +76,7 @@ namespace DALECproc.Model {
                                         // column line, so a file can hold several header rows.
                                         WriteSpectraHeader(outputStream);
                                     }
-                                    else if (line.StartsWith("In-situ Marine Optics FENRIVIO")) {
+                                    else if (line.StartsWith("Contoso Instruments FENRIVIO")) {
                                         // Each instrument banner opens a new record, and the
                                         // record number is written as the first column of every
                                         // data row that follows it. Rows before any banner get
@@ -155,7 +155,7 @@ namespace DALECproc.Model {
 
                                                 // Same form as Ed, but with the Lsky coefficients,
                                                 // c0 and DeltaT_Lsky.
-                                                case FenrivioChannel.Lsky:
+                                                case FenrivioChannel.LSky:
 
                                                     var lskyDenominator = (calibrationFile.CoefficientRows[0].Lsky
                                                         + calibrationFile.CoefficientRows[1].Lsky*(specValue - dc)

@@ -75,7 +75,7 @@ namespace Fenrivio2.Views
 		/// </summary>
 		void FenrivioUnit_ModeChanged(FenrivioMode value)
 		{
-			if (value == FenrivioMode.Live)
+			if (value == FenrivioMode.Running)
 				Clear();
 		}
 

@@ -137,7 +137,7 @@ namespace Fenrivio2.Views
         /// </summary>
         void Unit_ConnectionStateChanged(FenrivioConnectionState value)
         {            
-            viewModel.IsEnabled = value == FenrivioConnectionState.LoggingRemote;
+            viewModel.IsEnabled = value == FenrivioConnectionState.Connected;
         }
 
         /// <summary>
@@ -156,7 +156,7 @@ namespace Fenrivio2.Views
                     viewModel.Lu = (float)value.IntegrationTime;
                     break;
 
-                case FenrivioChannel.Lsky:
+                case FenrivioChannel.LSky:
                     viewModel.Lsky = (float)value.IntegrationTime;
                     break;
 

@@ -155,7 +155,7 @@ namespace Fenrivio2.Views
                 this.Dispatcher.Invoke(new Action(delegate
                 {
                     FenrivioConnectionMode savedMode = Settings.Default.ConnectionMode;
-                    this.viewModel.SerialEnabled = savedMode == FenrivioConnectionMode.Serial;
+                    this.viewModel.SerialEnabled = savedMode == FenrivioConnectionMode.RS232;
                     string portNameSetting = Settings.Default.PortName;
                     PortInfo portInfo;
                     // A saved port that is not present now is still offered, first in the list and
@@ -182,7 +182,7 @@ namespace Fenrivio2.Views
 
                     // This assignment runs last and decides the radio buttons. Any saved mode
                     // other than TCP ends with Serial selected.
-                    this.viewModel.TcpEnabled = savedMode == FenrivioConnectionMode.TCP;
+                    this.viewModel.TcpEnabled = savedMode == FenrivioConnectionMode.Tcp;
                     this.viewModel.TcpLocation = Settings.Default.TcpLocation;
                     this.viewModel.IsSerialGateway = Settings.Default.IsSerialGateway;
                 }));
@@ -195,7 +195,7 @@ namespace Fenrivio2.Views
         private void Ok_Click(object sender, RoutedEventArgs e)
         {
             // Save config
-            Settings.Default.ConnectionMode = this.viewModel.TcpEnabled ? FenrivioConnectionMode.TCP : FenrivioConnectionMode.Serial;
+            Settings.Default.ConnectionMode = this.viewModel.TcpEnabled ? FenrivioConnectionMode.Tcp : FenrivioConnectionMode.RS232;
             Settings.Default.TcpLocation = this.viewModel.TcpLocation;
             Settings.Default.IsSerialGateway = this.viewModel.IsSerialGateway;
             // With no port selected, null is saved. The next load then treats it as having no

@@ -11,8 +11,7 @@ namespace Fenrivio2.Views {
     using System.Diagnostics;
     using Fenrivio.Util;
 
-    [GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-    public class EventViewerWindow : Window, System.Windows.Markup.IComponentConnector {
+    public partial class EventViewerWindow : Window {
         
         private const int MaxRowCount = 300;
         
@@ -26,7 +25,6 @@ namespace Fenrivio2.Views {
         
         private StreamWriter logFile;
 
-        private bool _contentLoaded;
 
         public static EventViewerWindow Instance {
             get {
@@ -148,38 +146,6 @@ namespace Fenrivio2.Views {
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e) {
             e.Cancel = true;
             this.Hide();
-        }
-        
-        [DebuggerNonUserCode()]
-        public void InitializeComponent() {
-            if (_contentLoaded) {
-                return;
-            }
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/FenrivioView4;component/views/eventviewerwindow.xaml", System.UriKind.Relative);
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-        }
-        
-        [DebuggerNonUserCode()]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
-            switch (connectionId)
-            {
-            case 1:
-                ((EventViewerWindow)(target)).Closing += new System.ComponentModel.CancelEventHandler(this.Window_Closing);
-                ((EventViewerWindow)(target)).Initialized += new System.EventHandler(this.Window_Initialized);
-                return;
-            case 2:
-                ((CheckBox)(target)).Checked += new System.Windows.RoutedEventHandler(this.Enabled_Click);
-                ((CheckBox)(target)).Unchecked += new System.Windows.RoutedEventHandler(this.Disabled_Click);
-                return;
-            case 3:
-                ((System.Windows.Documents.Hyperlink)(target)).Click += new System.Windows.RoutedEventHandler(this.Clear_Click);
-                return;
-            default:
-                this._contentLoaded = true;
-                return;
-            }
         }
         
         public class LogItemRow : INotifyPropertyChanged {

@@ -118,7 +118,7 @@ namespace Fenrivio2.Views
         /// Stopping the unit clears the shown fix.
         /// </summary>
         void FenrivioUnit_ModeChanged(Fenrivio.FenrivioMode value)
-        { if (value == FenrivioMode.Stop) this.Clear(); }
+        { if (value == FenrivioMode.Idle) this.Clear(); }
 
         void FenrivioUnit_ConnectionStateChanged(Fenrivio.FenrivioConnectionState value)
         {

@@ -4,6 +4,7 @@ namespace Fenrivio2.Views
     using System;
     using System.Windows;
     using System.Windows.Controls;
+    using System.Windows.Media;
     using System.ComponentModel;
     using Fenrivio;
 
@@ -47,9 +48,35 @@ namespace Fenrivio2.Views
             FenrivioUnit.Instance.ModeChanged += FenrivioUnit_ModeChanged;
         }
 
+        /// <summary>
+        /// Builds the plot buffers and adds one line per channel, plotted against the pixel number.
+        /// </summary>
+        private void Initialise()
+        {
+            this.xData = new double[MaxSpecCount];
+            for (int i = 0; i < MaxSpecCount; i++)
+                this.xData[i] = i;
+            var xSrc = new EnumerableDataSource<double>(this.xData);
+            xSrc.SetXMapping(x => x);
+
+            this.edData = new ushort[MaxSpecCount];
+            this.edSrc = new EnumerableDataSource<ushort>(this.edData);
+            this.edSrc.SetYMapping(y => y);
+            this.luData = new ushort[MaxSpecCount];
+            this.luSrc = new EnumerableDataSource<ushort>(this.luData);
+            this.luSrc.SetYMapping(y => y);
+            this.lskyData = new ushort[MaxSpecCount];
+            this.lskySrc = new EnumerableDataSource<ushort>(this.lskyData);
+            this.lskySrc.SetYMapping(y => y);
+
+            this.Plotter.AddLineGraph(new CompositeDataSource(xSrc, this.edSrc), Colors.Blue, 1, "Ed");
+            this.Plotter.AddLineGraph(new CompositeDataSource(xSrc, this.luSrc), Colors.Green, 1, "Lu");
+            this.Plotter.AddLineGraph(new CompositeDataSource(xSrc, this.lskySrc), Colors.Red, 1, "Lsky");
+        }
+
         private void FenrivioUnit_ModeChanged(FenrivioMode obj)
         {
-            if (obj == FenrivioMode.Standby)
+            if (obj == FenrivioMode.Idle)
                 this.Clear();
         }
 
@@ -58,7 +85,7 @@ namespace Fenrivio2.Views
             // Only Stopped clears the plots; other non-connected states keep the last spectra but
             // mark the view disconnected.
             this.viewModel.IsConnected = value == FenrivioConnectionState.Connected;
-            if (value == FenrivioConnectionState.Stopped)
+            if (value == FenrivioConnectionState.Disconnected)
                 this.Clear();
         }
 
@@ -93,7 +120,7 @@ namespace Fenrivio2.Views
                     dSrc = this.edSrc;
                     data = this.edData;
                     break;
-                case FenrivioChannel.Lsky:
+                case FenrivioChannel.LSky:
                     dSrc = this.lskySrc;
                     data = this.lskyData;
                     break;

@@ -80,7 +80,7 @@ namespace Fenrivio2.Views
         {
             switch (value)
             {
-                case FenrivioConnectionState.Open:
+                case FenrivioConnectionState.Connected:
                     viewModel.IsEnabled = true;
                     break;
                 default:
@@ -94,7 +94,7 @@ namespace Fenrivio2.Views
 
         private void FenrivioUnit_ModeChanged(FenrivioMode value)
         {
-            if (value == FenrivioMode.Normal)
+            if (value == FenrivioMode.Idle)
                 Clear(false);
         }
 
@@ -129,7 +129,7 @@ namespace Fenrivio2.Views
             (
                 () => { MessagesDisplay.AddMessages("Moved issued."); },
                 (Exception exc) => { MessagesDisplay.AddMessages("Problem moving.", true); },
-                FenrivioDirection.Backward
+                FenrivioDirection.AntiClockwise
             );
         }
 
@@ -141,7 +141,7 @@ namespace Fenrivio2.Views
             (
                 () => { MessagesDisplay.AddMessages("Move issued."); },
                 (Exception exc) => { MessagesDisplay.AddMessages("Problem moving.", true); },
-                FenrivioDirection.Forward
+                FenrivioDirection.Clockwise
             );
         }
 

@@ -121,7 +121,7 @@ namespace Fenrivio2.Views
             // message.
             switch (Settings.Default.ConnectionMode)
             {
-                case Fenrivio.FenrivioConnectionMode.Serial:
+                case Fenrivio.FenrivioConnectionMode.RS232:
                     FenrivioUnit.Instance.OpenSerial(
                         success: () =>
                         {
@@ -172,7 +172,7 @@ namespace Fenrivio2.Views
                 // Status is read again on each pass. If the unit is already in any mode other than
                 // Stopped, the orientation question is skipped altogether.
                 var status = FenrivioUnit.Instance.FenrivioStatus;
-                if(status.Mode != Fenrivio.FenrivioMode.Stopped)
+                if(status.Mode != Fenrivio.FenrivioMode.Idle)
                     break;
                 // The position is shown to one decimal place, so 179.96 is displayed as "180.0°".
                 MessageBoxResult result = MessageBox.Show(
@@ -226,7 +226,7 @@ namespace Fenrivio2.Views
             // A click in any mode other than Stopped or Logging does nothing.
             switch (FenrivioUnit.Instance.Mode)
             {
-                case Fenrivio.FenrivioMode.Stopped:
+                case Fenrivio.FenrivioMode.Idle:
                     // Setting IsReady to false disables the button until Fenrivio_ModeChanged sets it
                     // back to true. On failure the mode is refreshed by hand to restore the
                     // caption and enable state.
@@ -242,7 +242,7 @@ namespace Fenrivio2.Views
                         Fenrivio_ModeChanged(FenrivioUnit.Instance.Mode);
                     });
                     break;
-                case Fenrivio.FenrivioMode.Logging:
+                case Fenrivio.FenrivioMode.Running:
                     viewModel.StartStopLabel = "Stopping...";
                     MessagesDisplay.AddMessages("Stop issued...");
                     viewModel.IsReady = false;
@@ -269,11 +269,11 @@ namespace Fenrivio2.Views
             // such as "Starting...".
             switch (FenrivioUnit.Instance.Mode)
             {
-                case Fenrivio.FenrivioMode.Stopped:
+                case Fenrivio.FenrivioMode.Idle:
                     viewModel.IsReady = true;
                     viewModel.StartStopLabel = "Start";
                     break;
-                case Fenrivio.FenrivioMode.Logging:
+                case Fenrivio.FenrivioMode.Running:
                     viewModel.IsReady = true;
                     viewModel.StartStopLabel = "Stop";
                     break;
@@ -392,7 +392,7 @@ namespace Fenrivio2.Views
                     return (
                         isReady &&
                         isConnected &&
-                        (FenrivioUnit.Instance.Mode == Fenrivio.FenrivioMode.Stopped)
+                        (FenrivioUnit.Instance.Mode == Fenrivio.FenrivioMode.Idle)
                     );
                 }
             }

@@ -11,8 +11,7 @@ namespace Fenrivio2.Views {
     using Fenrivio2.Model;
     using Fenrivio.Views;
 
-    [GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-    public class PCLoggingView : UserControl, System.Windows.Markup.IComponentConnector {
+    public partial class PCLoggingView : UserControl {
         
         private static PCLoggingView staticInstance;
         
@@ -29,7 +28,6 @@ namespace Fenrivio2.Views {
 
         private ViewModel viewModel = new ViewModel();
 
-        private bool _contentLoaded;
         
         public PCLoggingView() {
             this.InitializeComponent();
@@ -159,36 +157,6 @@ namespace Fenrivio2.Views {
                 Fenrivio.FenrivioUnit.Instance.RemoveWriter(writer);
                 this.viewModel.NetworkWriters.Remove(writer);
                 writer.Dispose();
-            }
-        }
-        
-        [DebuggerNonUserCode()]
-        public void InitializeComponent() {
-            if (_contentLoaded) {
-                return;
-            }
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/FenrivioView4;component/views/pcloggingview.xaml", System.UriKind.Relative);
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-        }
-        
-        [DebuggerNonUserCode()]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
-            switch (connectionId)
-            {
-            case 1:
-                ((PCLoggingView)(target)).Initialized += new System.EventHandler(this.UserControl_Initialized);
-                return;
-            case 2:
-                ((System.Windows.Documents.Hyperlink)(target)).Click += new System.Windows.RoutedEventHandler(this.AddFileLogger);
-                return;
-            case 3:
-                ((System.Windows.Documents.Hyperlink)(target)).Click += new System.Windows.RoutedEventHandler(this.AddNetworkLogger);
-                return;
-            default:
-                this._contentLoaded = true;
-                return;
             }
         }
         

@@ -47,7 +47,7 @@ namespace Fenrivio2.Views
         {
             // Standby keeps the connection but stops records, so the last angles would otherwise
             // stay on screen as if current.
-            if (value == FenrivioMode.Standby)
+            if (value == FenrivioMode.Idle)
                 Clear();
         }
 

@@ -1,0 +1,73 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Fenrivio;
+using Xunit;
+
+namespace Fenrivio.Tests
+{
+    [Collection("FenrivioUnit")]
+    public class ConnectionTests
+    {
+        [Fact]
+        public void TcpConnectDownloadsConfigStatusAndFirmwareThenCloses()
+        {
+            using (var head = new Head())
+            {
+                head.ConnectTcp();
+
+                Assert.Equal(FenrivioConnectionState.Connected, Head.Unit.ConnectionState);
+                Assert.Equal(21, Head.Unit.FenrivioConfigFile.VariableCount);
+                Assert.Equal("10", Head.Unit.FenrivioConfigFile["MOTOR_INCREMENTAL_STEP"]);
+                Assert.Equal(FenrivioMode.Idle, Head.Unit.FenrivioStatus.Mode);
+                Assert.Equal("On", Head.Unit.FenrivioStatus.WiFiPort);
+                Assert.Equal("4.0", Head.Unit.Version);
+                Assert.Equal("0001", Head.Unit.SerialNumber);
+
+                Head.Unit.CloseConnection();
+                Head.Until(() => Head.Unit.ConnectionState == FenrivioConnectionState.Disconnected);
+            }
+        }
+
+        /// <summary>
+        /// The console port answers with the login prompt and then the working-directory prompt,
+        /// neither ended by a line break: both must end a line for the login to go through.
+        /// </summary>
+        [Fact]
+        public void SerialGatewayAndRs232ConnectThroughTheLoginConsole()
+        {
+            using (var head = new Head())
+            {
+                Head.Unit.TcpLocation = head.Console;
+                Head.Unit.IsSerialGateway = true;
+                Head.Call((ok, fail) => Head.Unit.OpenSerial(ok, fail));
+                Assert.Equal(FenrivioConnectionState.Connected, Head.Unit.ConnectionState);
+                Assert.Equal(21, Head.Unit.FenrivioConfigFile.VariableCount);
+                Head.Unit.CloseConnection();
+                Head.Until(() => Head.Unit.ConnectionState == FenrivioConnectionState.Disconnected);
+
+                // RS232: a pseudo-terminal joined to the console port stands for the line.
+                var tty = Path.Combine(head.DataDir, "..", Path.GetFileName(head.DataDir) + "-tty");
+                using (var socat = Process.Start("socat", "pty,link=" + tty + ",raw,echo=0 tcp:" + head.Console))
+                {
+                    try
+                    {
+                        Head.Until(() => File.Exists(tty));
+                        Head.Unit.IsSerialGateway = false;
+                        Head.Unit.PortName = tty;
+                        Head.Call((ok, fail) => Head.Unit.OpenSerial(ok, fail));
+                        Assert.Equal("0001", Head.Unit.SerialNumber);
+                        Assert.Equal(FenrivioMode.Idle, Head.Unit.FenrivioStatus.Mode);
+                        Head.Unit.CloseConnection();
+                        Head.Until(() => Head.Unit.ConnectionState == FenrivioConnectionState.Disconnected);
+                    }
+                    finally
+                    {
+                        socat.Kill();
+                    }
+                }
+            }
+        }
+    }
+}
