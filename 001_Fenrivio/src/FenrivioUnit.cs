@@ -1160,13 +1160,17 @@ namespace Fenrivio
                             break;
 
                         // Any line containing "warning" before the prompt fails the start, even if
-                        // the device went on to start.
+                        // the device went on to start. The reply is read up to its prompt first, so
+                        // the next command does not take that prompt as its own reply.
                         if (line.Equals(FenrivioConsolePrompt))
                             break;
 
                         var isWarning = line.IndexOf("warning", StringComparison.OrdinalIgnoreCase) >= 0;
                         if (isWarning)
+                        {
+                            transport.ConsumeUntil(FenrivioConsolePrompt, ShortReadTimeout);
                             throw new UnexpectedResponseException("WARNING message:'" + line + "'");
+                        }
                     }
 
                     // ClearBusy is called without taking locker here. It locks internally, and

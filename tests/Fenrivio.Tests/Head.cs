@@ -45,7 +45,8 @@ namespace Fenrivio.Tests
         {
             var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             operation(() => done.TrySetResult(true), exc => done.TrySetException(exc));
-            Assert.True(done.Task.Wait(Wait), "timed out");
+            Assert.True(((IAsyncResult)done.Task).AsyncWaitHandle.WaitOne(Wait), "timed out");
+            done.Task.GetAwaiter().GetResult();
         }
 
         public static void Until(Func<bool> condition)
