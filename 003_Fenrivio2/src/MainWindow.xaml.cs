@@ -32,7 +32,7 @@ namespace Fenrivio2
 
         private void Window_Closing(object sender, CancelEventArgs e)
         {
-            // Any state other than Closed counts as connected, including states part way through
+            // Any state other than Disconnected counts as connected, including states part way through
             // opening or closing.
             if (FenrivioUnit.Instance.ConnectionState != FenrivioConnectionState.Disconnected)
             {

@@ -30,6 +30,19 @@ namespace Fenrivio.Tests
             }
         }
 
+        [Fact]
+        public void FailedConnectReportsFailureAndEndsDisconnected()
+        {
+            int port;
+            using (var head = new Head())
+                port = head.Server.ShellEndPoint.Port;
+            Head.Unit.TcpLocation = "127.0.0.1:" + port;
+            Head.Unit.IsSerialGateway = false;
+
+            Assert.ThrowsAny<System.Net.Sockets.SocketException>(() => Head.Call((ok, fail) => Head.Unit.OpenTCP(ok, fail)));
+            Head.Until(() => Head.Unit.ConnectionState == FenrivioConnectionState.Disconnected);
+        }
+
         /// <summary>
         /// The console port answers with the login prompt and then the working-directory prompt,
         /// neither ended by a line break: both must end a line for the login to go through.

@@ -120,7 +120,7 @@ namespace Fenrivio.Tests
 
                 // Two records or more of each channel arrive before the first tick, after which
                 // the scan is stopped: the tick sends the last one of each, Ed, Lu, then LSky.
-                var pulsed = new UDPWriter { Location = location, Interval = TimeSpan.FromSeconds(6) };
+                var pulsed = new UDPWriter { Location = location, Interval = TimeSpan.FromSeconds(8) };
                 pulsed.Prepare();
                 var after = Received.Length;
                 Head.Unit.AddWriter(pulsed);

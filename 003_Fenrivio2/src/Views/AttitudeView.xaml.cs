@@ -70,7 +70,7 @@ namespace Fenrivio2.Views
 		}
 
 		/// <summary>
-		/// Entering Live mode blanks the readings so stale values are not shown until the first new
+		/// Entering Running mode blanks the readings so stale values are not shown until the first new
 		/// record arrives.
 		/// </summary>
 		void FenrivioUnit_ModeChanged(FenrivioMode value)

@@ -132,7 +132,7 @@ namespace Fenrivio2.Views
         
 
         /// <summary>
-        /// Editing is allowed only in the LoggingRemote connection state, and every other state
+        /// Editing is allowed only in the Connected state, and every other state
         /// disables the whole grid.
         /// </summary>
         void Unit_ConnectionStateChanged(FenrivioConnectionState value)

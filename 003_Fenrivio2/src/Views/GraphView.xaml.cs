@@ -82,7 +82,7 @@ namespace Fenrivio2.Views
 
         private void FenrivioUnit_ConnectionStateChanged(FenrivioConnectionState value)
         {
-            // Only Stopped clears the plots; other non-connected states keep the last spectra but
+            // Only Disconnected clears the plots; other non-connected states keep the last spectra but
             // mark the view disconnected.
             this.viewModel.IsConnected = value == FenrivioConnectionState.Connected;
             if (value == FenrivioConnectionState.Disconnected)

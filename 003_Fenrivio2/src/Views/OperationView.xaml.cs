@@ -117,7 +117,7 @@ namespace Fenrivio2.Views
             FenrivioUnit.Instance.TcpLocation = Settings.Default.TcpLocation;
             FenrivioUnit.Instance.IsSerialGateway = Settings.Default.IsSerialGateway;
             FenrivioUnit.Instance.PortName = Settings.Default.PortName;
-            // A connection mode other than Serial or Tcp starts no connection and shows no
+            // A connection mode other than RS232 or Tcp starts no connection and shows no
             // message.
             switch (Settings.Default.ConnectionMode)
             {
@@ -170,7 +170,7 @@ namespace Fenrivio2.Views
             while(true)
             {
                 // Status is read again on each pass. If the unit is already in any mode other than
-                // Stopped, the orientation question is skipped altogether.
+                // Idle, the orientation question is skipped altogether.
                 var status = FenrivioUnit.Instance.FenrivioStatus;
                 if(status.Mode != Fenrivio.FenrivioMode.Idle)
                     break;
@@ -223,7 +223,7 @@ namespace Fenrivio2.Views
         // On start/stop button click work with Fenrivio object
         private void StartStop_Click(object sender, RoutedEventArgs e)
         {
-            // A click in any mode other than Stopped or Logging does nothing.
+            // A click in any mode other than Idle or Running does nothing.
             switch (FenrivioUnit.Instance.Mode)
             {
                 case Fenrivio.FenrivioMode.Idle:
@@ -302,7 +302,7 @@ namespace Fenrivio2.Views
         private void ManageFiles_Click(object sender, RoutedEventArgs e)
         {
             // The link to this window is enabled only while CanManageFiles is true, meaning
-            // connected, ready and Stopped.
+            // connected, ready and Idle.
             DownloadWindow window = new DownloadWindow();
             window.ShowDialog();
         }

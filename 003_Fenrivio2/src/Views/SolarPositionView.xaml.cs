@@ -45,7 +45,7 @@ namespace Fenrivio2.Views
 
         private void FenrivioUnit_ModeChanged(FenrivioMode value)
         {
-            // Standby keeps the connection but stops records, so the last angles would otherwise
+            // Idle keeps the connection but stops records, so the last angles would otherwise
             // stay on screen as if current.
             if (value == FenrivioMode.Idle)
                 Clear();
