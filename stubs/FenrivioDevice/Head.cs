@@ -172,7 +172,8 @@ namespace FenrivioDevice
                 sessionLog.Write("Contoso Instruments FENRIVIO\nFENRIVIO Serial Number: {0}\n\n{1}", SerialNumber, header);
                 sessionLog.Flush();
             }
-            return header.ToString().Replace("\n", "\r\n");
+            // The shell reply ends the header with an empty line; the I.log copy above has none.
+            return header.Append("\n").ToString().Replace("\n", "\r\n");
         }
 
         private void StopSession()

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -25,6 +26,45 @@ namespace DALECproc.Tests
         private static CalibrationFile Load(string text)
         {
             return CalibrationFile.LoadFrom(new StreamReader(new MemoryStream(Encoding.ASCII.GetBytes(text))));
+        }
+
+        private static string Session(params string[] channels)
+        {
+            var text = "Contoso Instruments FENRIVIO\r\nFENRIVIO Serial Number: 0001\r\n\r\nSession Start Time: Sun Dec 13 10:11:12 UTC 2026\r\n\r\n\r\n"
+                + "FENRIVIO CONFIGURATION\r\n\r\nINT_TIME_ED = 100\r\n\r\nSample #, Date (dd/mm/yyyy), UTC Time (hh:mm:ss.ssss), GPS Fix, Spec[0], Checksum\r\n";
+            foreach (var channel in channels)
+            {
+                // Dark pixels 100, 102 and 104 give dc = 102; every other pixel reads 110.
+                var body = "7,13/12/2026,10:11:12.345,F,50.3500,-4.1500,180.00,40.00,10.00,90.0,0.5,-0.3,21.5,10,170.00,40.0,180.0,Good," + channel + ",200,"
+                    + string.Join(",", Enumerable.Range(0, 256).Select(i => i < 3 ? 100 + 2 * i : 110)) + ",";
+                int xor = 0;
+                foreach (var c in body)
+                    xor ^= c;
+                text += body + xor.ToString("X2") + "\r\n";
+            }
+            return text;
+        }
+
+        [Fact]
+        public void ProcessingWritesADtfPerLogWithRecordIdsAndCalibratedValues()
+        {
+            var folder = Directory.CreateTempSubdirectory("dalecproc").FullName;
+            var calPath = Path.Combine(folder, "head.cal");
+            var logPath = Path.Combine(folder, "scan.log");
+            File.WriteAllText(calPath, Header + Pixels(256) + Table(9));
+            File.WriteAllText(logPath, Session("Ed", "Lu") + Session("LSky"));
+            var completed = new List<string>();
+
+            var cal = CalibrationFile.LoadFrom(calPath);
+            FenrivioLogFile.ApplyCalibration(new[] { logPath }, folder, cal, e => throw e, m => { }, completed.Add);
+
+            Assert.Equal(new[] { logPath }, completed);
+            var rows = File.ReadAllLines(Path.Combine(folder, "scan.dtf")).Select(l => l.Split(',')).Where(r => r.Length == 222 && r[0] != "Record ID").ToArray();
+            Assert.Equal(new[] { "1", "1", "2" }, rows.Select(r => r[0]));
+            // Pixel 28: a0, b0 or c0 x (110 - 102) / (200 + DeltaT) / (1 + sum of coefficient k x 8^k).
+            Func<double, double, double, string> expected = (a, deltaT, coefficient) =>
+                (a * 8 / (200 + deltaT) / (1 + Enumerable.Range(1, 8).Sum(k => coefficient * Math.Pow(8, k)))).ToString("0.0000000e00");
+            Assert.Equal(new[] { expected(2e-6, 1.5, 0.1), expected(3e-6, 2.5, 0.2), expected(4e-6, 3.5, 0.3) }, rows.Select(r => r[22]));
         }
 
         [Fact]
