@@ -63,7 +63,7 @@ namespace Fenrivio.Tests
             Assert.Equal(new[] { "Contoso Instruments FENRIVIO", "FENRIVIO Serial Number: 0001", "" }, lines.Take(3));
             Assert.StartsWith("Session Start Time: ", lines[3]);
             Assert.Contains("INT_TIME_ED = 100", lines);
-            var columns = Array.FindIndex(lines, l => l.StartsWith("Sample #, Date (dd/mm/yyyy)"));
+            var columns = Array.IndexOf(lines, Assert.Single(lines, l => l.StartsWith("Sample #, Date (dd/mm/yyyy)")));
             Assert.EndsWith(", Checksum", lines[columns]);
             Assert.Equal(Received[0].String, lines.Skip(columns + 1).First(l => l != ""));
             Assert.Subset(new HashSet<string>(Received.Select(r => r.String)), new HashSet<string>(RecordLines(path)));
