@@ -405,7 +405,7 @@ namespace Fenrivio
                 return; // Null means not given.
             if (str.Equals("NA", StringComparison.OrdinalIgnoreCase))
                 return;
-            if (!float.TryParse(str, out f))
+            if (!float.TryParse(str, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out f))
                 Append(ref parseErrors, parsing);
         }
 
@@ -422,11 +422,11 @@ namespace Fenrivio
             if (str.Equals("NA", StringComparison.OrdinalIgnoreCase))
                 return;
             float val;
-            if (!float.TryParse(str, out val))
+            // A bad coordinate leaves f null, so no coordinates at zero are made from it.
+            if (!float.TryParse(str, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out val))
                 Append(ref parseErrors, parsing);
-            // On a parse failure val is 0, so f ends up 0, not null. A bad coordinate therefore
-            // still yields a value of 0.
-            f = val;
+            else
+                f = val;
         }
 
         private static void TryParse(string parsing, StringSplitter splitter, out string str, ref StringBuilder parseErrors)
@@ -474,9 +474,9 @@ namespace Fenrivio
         private static void TryParse(string parsing, string value, out DateTime timestamp, ref StringBuilder parseErrors)
         {
             timestamp = new DateTime();
-            // A null provider means the current culture, where '/' and ':' are read as culture
-            // separators. For example "31/12/2020 23:59:59.000" has to match these separators.
-            if (!DateTime.TryParseExact(value, "dd/MM/yyyy HH:mm:ss.fff", null,
+            // The invariant culture reads '/' and ':' as themselves, whatever the machine's culture.
+            // For example "31/12/2020 23:59:59.000".
+            if (!DateTime.TryParseExact(value, "dd/MM/yyyy HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture,
                                         System.Globalization.DateTimeStyles.AssumeUniversal,
                                         out timestamp))
             {

@@ -2,6 +2,7 @@ using Fenrivio.IO;
 using Fenrivio.Util;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
@@ -689,7 +690,7 @@ namespace Fenrivio
         {
             ThreadPooling.QueueUserWorkItem(() =>
             {
-                SetBusy("UploadConfigFile", failure);
+                if (!SetBusy("UploadConfigFile", failure)) return;
                 try
                 {
                     var transport = VerifyTransport();
@@ -852,10 +853,9 @@ namespace Fenrivio
 
                         transport.WriteLine("stty -echo");
                         transport.ReadLineExpectingResponse("stty -echo");     // Echo off
-                        // The prompt changes after login, and later reads compare lines to it
-                        // exactly. So it must match what the shell prints in its working
-                        // directory.
-                        prompt = "/usr/fenrivio $";
+                        // Later reads compare lines to the prompt exactly. The shell stays in the
+                        // home directory, so it keeps printing the prompt it gave at login.
+                        prompt = "~ $";
                         transport.ReadLineExpectingResponse(prompt);
                     }
                     else
@@ -911,7 +911,7 @@ namespace Fenrivio
 
         public void BeginRefreshFirmwareInfo(Action onComplete, Action<Exception> onFailure)
         {
-            SetBusy("RefreshingFirmwareInfo", onFailure);
+            if (!SetBusy("RefreshingFirmwareInfo", onFailure)) return;
             ThreadPooling.QueueUserWorkItem(() =>
             {
                 try
@@ -978,7 +978,7 @@ namespace Fenrivio
         }
 
         public void BeginRefreshStatus(Action onComplete, Action<Exception> onFailure){
-            SetBusy("RefreshingStatusInfo", onFailure);
+            if (!SetBusy("RefreshingStatusInfo", onFailure)) return;
             ThreadPooling.QueueUserWorkItem(() => {
                 try{
                     var transport = VerifyTransport();
@@ -1066,28 +1066,28 @@ namespace Fenrivio
             statusLookupMap["Internal Temperature"] = (status, value) =>
             {
                 float temp;
-                float.TryParse(value, out temp);
+                float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out temp);
                 status.InternalTemperature = temp;
             };
 
             statusLookupMap["Current Bearing"] = (status, value) =>
             {
                 float bearing;
-                float.TryParse(value, out bearing);
+                float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out bearing);
                 status.CurrentBearing = bearing;
             };
 
             statusLookupMap["Current Roll"] = (status, value) =>
             {
                 float roll;
-                float.TryParse(value, out roll);
+                float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out roll);
                 status.CurrentRoll = roll;
             };
 
             statusLookupMap["Current Pitch"] = (status, value) =>
             {
                 float pitch;
-                float.TryParse(value, out pitch);
+                float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out pitch);
                 status.CurrentPitch = pitch;
             };
 
@@ -1119,16 +1119,16 @@ namespace Fenrivio
         private static void TryParseFloat(string str, Action<float> success)
         {
             float val;
-            if (float.TryParse(str, out val)){
+            if (float.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out val)){
                 success(val);
                 return;
             }
 
             // If the whole value fails to parse, the first space-separated token is tried, such as
-            // "123.5 deg" giving 123.5. With no whitespace the split gives the same string back
-            // and recursion stops.
+            // "123.5 deg" giving 123.5. With no whitespace the split gives the same string back,
+            // so it is not tried again.
             var parts = str.Split();
-            if (parts.Length >= 1)
+            if (parts.Length > 1)
                 TryParseFloat(parts[0], success);
         }
 
@@ -1147,7 +1147,7 @@ namespace Fenrivio
         {
             ThreadPooling.QueueUserWorkItem(() =>
             {
-                SetBusy("Start", failure);
+                if (!SetBusy("Start", failure)) return;
                 try
                 {
                     var transport = VerifyTransport();
@@ -1195,7 +1195,7 @@ namespace Fenrivio
         {
             ThreadPooling.QueueUserWorkItem(() =>
             {
-                SetBusy("Stopping", failure);
+                if (!SetBusy("Stopping", failure)) return;
                 try
                 {
                     var transport = VerifyTransport();
@@ -1257,7 +1257,7 @@ namespace Fenrivio
         {
             ThreadPooling.QueueUserWorkItem(() =>
             {
-                SetBusy("ListingFiles", failure);
+                if (!SetBusy("ListingFiles", failure)) return;
                 try
                 {
                     var transport = VerifyTransport();
@@ -1318,8 +1318,8 @@ namespace Fenrivio
         public void DownloadFile(string inPath, string outPath, Action success, Action<long> progress, Action<Exception> failure)
         {
             // Unlike most public operations, the busy flag is taken on the caller's thread before
-            // queueing. A failed SetBusy still queues the work.
-            SetBusy("DownloadingFile", failure, "In:'{0}', Out:'{1}'", inPath, outPath);
+            // queueing. A failed SetBusy has reported the failure and queues nothing.
+            if (!SetBusy("DownloadingFile", failure, "In:'{0}', Out:'{1}'", inPath, outPath)) return;
             ThreadPooling.QueueUserWorkItem(() =>
             {
                 try
@@ -1338,9 +1338,8 @@ namespace Fenrivio
                     {
                         transport.WriteLine("cat {0}", ShellQuote(inPath));
 
-                        // File.OpenWrite does not truncate, so a shorter download over an existing
-                        // longer file leaves the old tail behind.
-                        using (var fs = File.OpenWrite(outPath))
+                        // File.Create truncates, so no tail of an older, longer file is left behind.
+                        using (var fs = File.Create(outPath))
                         using (var sw = new StreamWriter(fs))
                         {
                             var lastProgress = 0L;
@@ -1398,7 +1397,7 @@ namespace Fenrivio
         {
             ThreadPooling.QueueUserWorkItem(() =>
             {
-                SetBusy("ResetPos", failure);
+                if (!SetBusy("ResetPos", failure)) return;
                 try
                 {
                     var transport = VerifyTransport();
@@ -1423,15 +1422,12 @@ namespace Fenrivio
         {
             ThreadPooling.QueueUserWorkItem(() =>
             {
-                SetBusy("Move" + direction, failure);
+                if (!SetBusy("Move" + direction, failure)) return;
                 try
                 {
                     var transport = VerifyTransport();
-                    // The protocol word is sent swapped: AntiClockwise sends "cw" and every other
-                    // direction sends "acw". Both sides of the head movement depend on this
-                    // mapping, so change it only together with the device's meaning of the two
-                    // words.
-                    transport.WriteLine("move {0}", direction == FenrivioDirection.AntiClockwise ? "cw" : "acw");
+                    // Clockwise sends "cw" and every other direction sends "acw".
+                    transport.WriteLine("move {0}", direction == FenrivioDirection.Clockwise ? "cw" : "acw");
                     transport.ConsumeUntil(FenrivioConsolePrompt, ShortReadTimeout);
                     ClearBusy();
                     success();
@@ -1480,7 +1476,7 @@ namespace Fenrivio
             {
                 try
                 {
-                    SetBusy("DeletingFile", failure);
+                    if (!SetBusy("DeletingFile", failure)) return;
                     var transport = VerifyTransport();
                     transport.Flush();
                     transport.WriteLine("exit");

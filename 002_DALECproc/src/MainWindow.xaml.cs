@@ -124,9 +124,10 @@ namespace DALECproc
             control.IsEnabled = false;
 
             var calibrationFilePath = CalibrationFile.Text;
-            var inputFiles = from object f
+            // Listed here on the UI thread, so the worker never reads the list box's items.
+            var inputFiles = (from object f
                              in InputFiles.Items
-                             select (string)f;
+                             select (string)f).ToList();
             var outputFolder = OutputPath.Text;
 
             // Set by the error callback on the worker thread and read by finished on the UI

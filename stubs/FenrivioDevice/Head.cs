@@ -95,7 +95,7 @@ namespace FenrivioDevice
                     case "move":
                         if (words.Length > 1 && (words[1] == "cw" || words[1] == "acw"))
                         {
-                            gearPosition += (words[1] == "cw" ? -1 : 1) * Number("MOTOR_INCREMENTAL_STEP");
+                            gearPosition += (words[1] == "cw" ? 1 : -1) * Number("MOTOR_INCREMENTAL_STEP");
                             return string.Empty;
                         }
                         return "usage: move cw|acw\r\n";

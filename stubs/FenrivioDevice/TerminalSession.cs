@@ -118,11 +118,10 @@ namespace FenrivioDevice
                 case State.Login:
                     if (trimmed == "fenrivio")
                     {
-                        // The login shell starts in the home folder; its profile then moves to
-                        // /usr/fenrivio, whose prompt every later command gets.
+                        // The login shell starts and stays in the home folder.
                         state = State.Shell;
-                        shellPrompt = "/usr/fenrivio $ ";
-                        Write("~ $ ");
+                        shellPrompt = "~ $ ";
+                        Write(shellPrompt);
                         return;
                     }
                     if (trimmed.Length > 0)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -45,26 +46,41 @@ namespace DALECproc.Tests
             return text;
         }
 
-        [Fact]
-        public void ProcessingWritesADtfPerLogWithRecordIdsAndCalibratedValues()
+        /// <summary>
+        /// The calibration file is read, and the .dtf written, alike under a culture with a comma
+        /// decimal separator.
+        /// </summary>
+        [Theory]
+        [InlineData("")]
+        [InlineData("de-DE")]
+        public void ProcessingWritesADtfPerLogWithRecordIdsAndCalibratedValues(string culture)
         {
-            var folder = Directory.CreateTempSubdirectory("dalecproc").FullName;
-            var calPath = Path.Combine(folder, "head.cal");
-            var logPath = Path.Combine(folder, "scan.log");
-            File.WriteAllText(calPath, Header + Pixels(256) + Table(9));
-            File.WriteAllText(logPath, Session("Ed", "Lu") + Session("LSky"));
-            var completed = new List<string>();
+            var current = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo(culture);
+            try
+            {
+                var folder = Directory.CreateTempSubdirectory("dalecproc").FullName;
+                var calPath = Path.Combine(folder, "head.cal");
+                var logPath = Path.Combine(folder, "scan.log");
+                File.WriteAllText(calPath, Header + Pixels(256) + Table(9));
+                File.WriteAllText(logPath, Session("Ed", "Lu") + Session("LSky"));
+                var completed = new List<string>();
 
-            var cal = CalibrationFile.LoadFrom(calPath);
-            FenrivioLogFile.ApplyCalibration(new[] { logPath }, folder, cal, e => throw e, m => { }, completed.Add);
+                var cal = CalibrationFile.LoadFrom(calPath);
+                FenrivioLogFile.ApplyCalibration(new[] { logPath }, folder, cal, e => throw e, m => { }, completed.Add);
 
-            Assert.Equal(new[] { logPath }, completed);
-            var rows = File.ReadAllLines(Path.Combine(folder, "scan.dtf")).Select(l => l.Split(',')).Where(r => r.Length == 222 && r[0] != "Record ID").ToArray();
-            Assert.Equal(new[] { "1", "1", "2" }, rows.Select(r => r[0]));
-            // Pixel 28: a0, b0 or c0 x (110 - 102) / (200 + DeltaT) / (1 + sum of coefficient k x 8^k).
-            Func<double, double, double, string> expected = (a, deltaT, coefficient) =>
-                (a * 8 / (200 + deltaT) / (1 + Enumerable.Range(1, 8).Sum(k => coefficient * Math.Pow(8, k)))).ToString("0.0000000e00");
-            Assert.Equal(new[] { expected(2e-6, 1.5, 0.1), expected(3e-6, 2.5, 0.2), expected(4e-6, 3.5, 0.3) }, rows.Select(r => r[22]));
+                Assert.Equal(new[] { logPath }, completed);
+                var rows = File.ReadAllLines(Path.Combine(folder, "scan.dtf")).Select(l => l.Split(',')).Where(r => r.Length == 222 && r[0] != "Record ID").ToArray();
+                Assert.Equal(new[] { "1", "1", "2" }, rows.Select(r => r[0]));
+                // Pixel 28: a0, b0 or c0 x (110 - 102) / (200 + DeltaT) / (1 + sum of coefficient k x 8^k).
+                Func<double, double, double, string> expected = (a, deltaT, coefficient) =>
+                    (a * 8 / (200 + deltaT) / (1 + Enumerable.Range(1, 8).Sum(k => coefficient * Math.Pow(8, k)))).ToString("0.0000000e00", CultureInfo.InvariantCulture);
+                Assert.Equal(new[] { expected(2e-6, 1.5, 0.1), expected(3e-6, 2.5, 0.2), expected(4e-6, 3.5, 0.3) }, rows.Select(r => r[22]));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = current;
+            }
         }
 
         [Fact]

@@ -1,8 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Fenrivio;
+using Fenrivio.IO;
 using Xunit;
 
 namespace Fenrivio.Tests
@@ -44,8 +47,9 @@ namespace Fenrivio.Tests
         }
 
         /// <summary>
-        /// The console port answers with the login prompt and then the working-directory prompt,
-        /// neither ended by a line break: both must end a line for the login to go through.
+        /// The console port answers with the login prompt and then the home-directory prompt,
+        /// neither ended by a line break: both must end a line for the login to go through, and
+        /// the shell keeps that prompt after it.
         /// </summary>
         [Fact]
         public void SerialGatewayAndRs232ConnectThroughTheLoginConsole()
@@ -80,6 +84,27 @@ namespace Fenrivio.Tests
                         socat.Kill();
                     }
                 }
+            }
+        }
+
+        [Fact]
+        public void TcpStreamClosesAfterThePeerResetsAndWhenClosedTwice()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                var stream = new TcpStream("127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
+                using (var peer = listener.AcceptSocket())
+                    peer.LingerState = new LingerOption(true, 0);
+                Assert.Throws<SocketException>(() => stream.Read(new byte[1], 0, 1));
+
+                stream.Close();
+                stream.Dispose();
+            }
+            finally
+            {
+                listener.Stop();
             }
         }
     }

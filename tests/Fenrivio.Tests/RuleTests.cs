@@ -1,7 +1,10 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Fenrivio;
+using Fenrivio.Util;
 using Xunit;
 
 namespace Fenrivio.Tests
@@ -46,6 +49,39 @@ namespace Fenrivio.Tests
             Assert.True(FenrivioRecord.TryParseFenrivioRecord(Record("NA", "NA"), out record, out errors));
             Assert.Null(record.Coordinates);
             Assert.Equal("NA", record.LatitudeString);
+        }
+
+        [Fact]
+        public void RecordParsesAlikeUnderACommaDecimalCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                FenrivioRecord record;
+                string errors;
+                Assert.True(FenrivioRecord.TryParseFenrivioRecord(Record("50.3500", "-4.1500"), out record, out errors));
+                Assert.Equal(new DateTime(2026, 12, 13, 10, 11, 12, 345, DateTimeKind.Utc), record.UTCTime);
+                Assert.Equal(21.5f, record.Temperature);
+                Assert.Equal(50.35f, record.Coordinates.Value.Latitude.TotalDegrees, 3);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void OrderedLockLetsTheNextThreadInAfterANestedLockIsExited()
+        {
+            var outer = new OrderedLock();
+            var inner = new OrderedLock();
+            outer.Enter();
+            inner.Enter();
+            inner.Exit();
+            outer.Exit();
+
+            Assert.True(Task.Run(() => { outer.Enter(); outer.Exit(); }).Wait(5000));
         }
 
         [Fact]

@@ -98,6 +98,8 @@ namespace Fenrivio.Tests
                 var local = Path.GetTempFileName();
                 try
                 {
+                    // A longer file already there must not leave its tail in the download.
+                    File.WriteAllText(local, new string('x', 100000));
                     Head.Call((ok, fail) => Head.Unit.DownloadFile(file.Filename, local, ok, n => { }, fail));
                     var lines = File.ReadAllLines(local);
                     Assert.Equal(File.ReadAllLines(onHead), lines);

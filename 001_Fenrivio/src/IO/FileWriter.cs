@@ -356,9 +356,8 @@ namespace Fenrivio.IO
                 isEmpty = requireAccessSet.Count == 0;
             }
 
-            // Tracking is turned off only when no writer still needs it; a null failure callback
-            // skips turning it off.
-            if (isEmpty && failure != null)
+            // Tracking is turned off only when no writer still needs it.
+            if (isEmpty)
             {
                 FenrivioUnit.Instance.SetAutoAzimuthTracking(false, () => { }, () => { }, (exc) =>
                     {
@@ -395,15 +394,16 @@ namespace Fenrivio.IO
 
                 disposed = true;
 
-                // A writer with no open file returns here without detaching from SessionStarted or
-                // releasing tracking.
+                FenrivioUnit.Instance.SessionStarted -= Fenrivio_SessionStarted;
+
+                // A writer with no open file returns here without releasing tracking.
                 if (fileWriter == null)
                 {
                     return;
                 }
 
-                FenrivioUnit.Instance.SessionStarted -= Fenrivio_SessionStarted;
-                ReleaseSharedAccess(null, this);
+                if (isActivated)
+                    ReleaseSharedAccess(null, this);
 
                 try { fileWriter.Dispose(); }
                 catch (Exception) { }

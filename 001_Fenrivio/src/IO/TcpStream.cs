@@ -270,9 +270,11 @@ namespace Fenrivio.IO
         {
             if (socket != null)
             {
-                // Shutdown throws if the socket never connected or was already closed. Close does
-                // not guard against calling it twice.
-                socket.Shutdown(SocketShutdown.Both);
+                // Shutdown throws if the peer has dropped the connection or the socket was already
+                // closed; the socket is closed all the same.
+                try { socket.Shutdown(SocketShutdown.Both); }
+                catch (SocketException) { }
+                catch (ObjectDisposedException) { }
                 socket.Close();
             }
 

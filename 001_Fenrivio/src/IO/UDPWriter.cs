@@ -82,9 +82,8 @@ namespace Fenrivio.IO
                 try
                 {
                     socket = new Socket(ipAddress.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
-                    // Binds to an ephemeral local port on any interface. IPAddress.Any is IPv4, so
-                    // an IPv6 destination fails here.
-                    socket.Bind(new IPEndPoint(IPAddress.Any, 0));
+                    // Binds to an ephemeral local port on any interface of the destination's family.
+                    socket.Bind(new IPEndPoint(ipAddress.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0));
 
                     if (IsMulticastAddress(ipAddress))
                     {
@@ -107,6 +106,7 @@ namespace Fenrivio.IO
                 {
                     if (socket != null)
                         socket.Dispose();
+                    socket = null;
                     throw;
                 }
 

@@ -49,7 +49,7 @@ namespace Fenrivio.Util
 			} finally {
 				// The signal is recorded per thread, so Exit must be called on the same thread
 				// that called Enter.
-				staticCurrentSignal = signal;
+				currentSignal.Value = signal;
 			}
 		}
 		
@@ -64,7 +64,7 @@ namespace Fenrivio.Util
 		/// </remarks>
 		public void Exit () {
 			// A thread that never entered has no signal, and Exit simply returns.
-			Signal signal = staticCurrentSignal;
+			Signal signal = currentSignal.Value;
 			if (signal == null) {
 				return;
 			}
@@ -83,10 +83,9 @@ namespace Fenrivio.Util
 		object locker = new object ();
 		Signal nextSignal;
 		/// <summary>
-		/// Thread-static storage lets Exit find the signal of the current holder without passing it
-		/// back.
+		/// Per-thread storage of this lock lets Exit find the signal of the current holder without
+		/// passing it back.
 		/// </summary>
-		[ThreadStatic]
-		static Signal staticCurrentSignal = null;
+		ThreadLocal<Signal> currentSignal = new ThreadLocal<Signal> ();
 	}
 }

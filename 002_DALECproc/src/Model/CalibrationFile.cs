@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 
 namespace DALECproc.Model
@@ -80,22 +81,21 @@ namespace DALECproc.Model
                         throw new ParseException("The row does not contain " + ColumnCount + " columns.");
 
                     var row = new Row();
-                    // The fields are read strictly in file column order. int.Parse and
-                    // double.Parse use the current culture, so a locale with a comma decimal
-                    // separator reads these values differently.
+                    // The fields are read strictly in file column order. The values are read with
+                    // the invariant culture, so a '.' is the decimal point on every machine.
                     row.Pixel = int.Parse(parser.GetNext());
-                    row.Ed_lambda = double.Parse(parser.GetNext());
-                    row.a0 = double.Parse(parser.GetNext());
-                    row.DeltaT_Ed = double.Parse(parser.GetNext());
-                    row.RMSEEd = double.Parse(parser.GetNext());
-                    row.Lu_lambda = double.Parse(parser.GetNext());
-                    row.b0 = double.Parse(parser.GetNext());
-                    row.DeltaT_Lu = double.Parse(parser.GetNext());
-                    row.RMSELu = double.Parse(parser.GetNext());
-                    row.Lsky_lambda = double.Parse(parser.GetNext());
-                    row.c0 = double.Parse(parser.GetNext());
-                    row.DeltaT_Lsky = double.Parse(parser.GetNext());
-                    row.RMSELsky = double.Parse(parser.GetNext());
+                    row.Ed_lambda = double.Parse(parser.GetNext(), CultureInfo.InvariantCulture);
+                    row.a0 = double.Parse(parser.GetNext(), CultureInfo.InvariantCulture);
+                    row.DeltaT_Ed = double.Parse(parser.GetNext(), CultureInfo.InvariantCulture);
+                    row.RMSEEd = double.Parse(parser.GetNext(), CultureInfo.InvariantCulture);
+                    row.Lu_lambda = double.Parse(parser.GetNext(), CultureInfo.InvariantCulture);
+                    row.b0 = double.Parse(parser.GetNext(), CultureInfo.InvariantCulture);
+                    row.DeltaT_Lu = double.Parse(parser.GetNext(), CultureInfo.InvariantCulture);
+                    row.RMSELu = double.Parse(parser.GetNext(), CultureInfo.InvariantCulture);
+                    row.Lsky_lambda = double.Parse(parser.GetNext(), CultureInfo.InvariantCulture);
+                    row.c0 = double.Parse(parser.GetNext(), CultureInfo.InvariantCulture);
+                    row.DeltaT_Lsky = double.Parse(parser.GetNext(), CultureInfo.InvariantCulture);
+                    row.RMSELsky = double.Parse(parser.GetNext(), CultureInfo.InvariantCulture);
                     rows.Add(row);
                 }
             }
@@ -125,9 +125,9 @@ namespace DALECproc.Model
                 var row = new CoefficientRow();
                 // The first column is the row label and is skipped.
                 parser.GetNext();
-                row.Ed = double.Parse(parser.GetNext());
-                row.Lu = double.Parse(parser.GetNext());
-                row.Lsky = double.Parse(parser.GetNext());
+                row.Ed = double.Parse(parser.GetNext(), CultureInfo.InvariantCulture);
+                row.Lu = double.Parse(parser.GetNext(), CultureInfo.InvariantCulture);
+                row.Lsky = double.Parse(parser.GetNext(), CultureInfo.InvariantCulture);
                 rows.Add(row);
             }
             return rows;
@@ -158,7 +158,7 @@ namespace DALECproc.Model
             var parts = line.Split(delimeters, System.StringSplitOptions.RemoveEmptyEntries);
             value = 0;
             if (pos >= parts.Length) return;
-            double.TryParse(parts[pos], out value);            
+            double.TryParse(parts[pos], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);            
         }
 
         /// <summary>

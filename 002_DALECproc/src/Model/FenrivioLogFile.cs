@@ -2,6 +2,7 @@ namespace DALECproc.Model {
 
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.Linq;
     using System.Text;
     using System.IO;
@@ -205,21 +206,21 @@ namespace DALECproc.Model {
                                             specBuff.Append(",");
                                             // Scientific format with 7 decimal places; 0.00002 is
                                             // written as 2.0000000e-05.
-                                            specBuff.Append(answer.ToString("0.0000000e00"));
+                                            specBuff.Append(answer.ToString("0.0000000e00", CultureInfo.InvariantCulture));
                                         }
                                         
                                         // Write the line
                                         nonSpecBuff.Length = 0;
                                         // The columns must stay in the same order as
-                                        // WriteSpectraHeader. The date and time are formatted with
-                                        // the current culture, so the separators may differ from
-                                        // the "/" and ":" shown in the header.
-                                        nonSpecBuff.AppendFormat("{0},{1},{2},{3:dd/MM/yyyy},", aquisitionCount, (saturation ? "1" : "0"), fenrivioRecord.SampleNumber, fenrivioRecord.UTCTime);
-                                        nonSpecBuff.AppendFormat("{0:HH:mm:ss.fff},{1},{2},{3},", fenrivioRecord.UTCTime, fenrivioRecord.GPSFix, fenrivioRecord.LatitudeString, fenrivioRecord.LongitudeString);
-                                        nonSpecBuff.AppendFormat("{0:0.00},{1:0.00},{2:0.00},{3:0.00},", fenrivioRecord.SunAzimuth, fenrivioRecord.SunZenith, fenrivioRecord.RelativeSolarAzimuth, fenrivioRecord.Bearing);
-                                        nonSpecBuff.AppendFormat("{0:0.00},{1:0.00},{2:0.00},{3},", fenrivioRecord.Pitch, fenrivioRecord.Roll, fenrivioRecord.Temperature, fenrivioRecord.CompassSamples);
-                                        nonSpecBuff.AppendFormat("{0:0.00},{1:0.00},{2:0.00},", fenrivioRecord.FENRIVIOAzimuth, fenrivioRecord.FENRIVIOZenith, fenrivioRecord.GearPosition);
-                                        nonSpecBuff.AppendFormat("{0},{1},{2}", fenrivioRecord.BatteryState, fenrivioRecord.Spectrometer, fenrivioRecord.IntegrationTime);
+                                        // WriteSpectraHeader. Numbers, dates and times are written
+                                        // with the invariant culture, so a '.' is the decimal point
+                                        // and the separators are the "/" and ":" of the header.
+                                        nonSpecBuff.AppendFormat(CultureInfo.InvariantCulture, "{0},{1},{2},{3:dd/MM/yyyy},", aquisitionCount, (saturation ? "1" : "0"), fenrivioRecord.SampleNumber, fenrivioRecord.UTCTime);
+                                        nonSpecBuff.AppendFormat(CultureInfo.InvariantCulture, "{0:HH:mm:ss.fff},{1},{2},{3},", fenrivioRecord.UTCTime, fenrivioRecord.GPSFix, fenrivioRecord.LatitudeString, fenrivioRecord.LongitudeString);
+                                        nonSpecBuff.AppendFormat(CultureInfo.InvariantCulture, "{0:0.00},{1:0.00},{2:0.00},{3:0.00},", fenrivioRecord.SunAzimuth, fenrivioRecord.SunZenith, fenrivioRecord.RelativeSolarAzimuth, fenrivioRecord.Bearing);
+                                        nonSpecBuff.AppendFormat(CultureInfo.InvariantCulture, "{0:0.00},{1:0.00},{2:0.00},{3},", fenrivioRecord.Pitch, fenrivioRecord.Roll, fenrivioRecord.Temperature, fenrivioRecord.CompassSamples);
+                                        nonSpecBuff.AppendFormat(CultureInfo.InvariantCulture, "{0:0.00},{1:0.00},{2:0.00},", fenrivioRecord.FENRIVIOAzimuth, fenrivioRecord.FENRIVIOZenith, fenrivioRecord.GearPosition);
+                                        nonSpecBuff.AppendFormat(CultureInfo.InvariantCulture, "{0},{1},{2}", fenrivioRecord.BatteryState, fenrivioRecord.Spectrometer, fenrivioRecord.IntegrationTime);
                                         nonSpecBuff.Append(specBuff);
 
                                         outputStream.WriteLine(nonSpecBuff);
@@ -312,8 +313,8 @@ namespace DALECproc.Model {
             // Output relevant rows
             for (var x = startIndex; true; x++) {
                 var pixel = calibrationFile.Rows[x].Pixel;
-                writer.WriteLine("{0,7},{1,14:0.00},{2,14:0.00},{3,14:0.00}",
-                   pixel, calibrationFile.Rows[x].Ed_lambda, calibrationFile.Rows[x].Lu_lambda, calibrationFile.Rows[x].Lsky_lambda);
+                writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0,7},{1,14:0.00},{2,14:0.00},{3,14:0.00}",
+                   pixel, calibrationFile.Rows[x].Ed_lambda, calibrationFile.Rows[x].Lu_lambda, calibrationFile.Rows[x].Lsky_lambda));
                 if (pixel == SpecCountUpper) break;
                 if (x > 256) throw new ParseException("Too many pixels in table.");
             }

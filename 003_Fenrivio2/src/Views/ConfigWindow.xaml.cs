@@ -31,6 +31,13 @@ namespace Fenrivio2.Views
             Fenrivio_FenrivioConfigFileChanged(Fenrivio.FenrivioUnit.Instance.FenrivioConfigFile);
         }
 
+        /// <summary>Window closed: the unit no longer calls it.</summary>
+        private void Window_Closed(object sender, System.EventArgs e)
+        {
+            Fenrivio.FenrivioUnit.Instance.ConnectionStateChanged -= Fenrivio_ConnectionStateChanged;
+            Fenrivio.FenrivioUnit.Instance.FenrivioConfigFileChanged -= Fenrivio_FenrivioConfigFileChanged;
+        }
+
         /// <summary>Connection state changed on the FENRIVIO object.</summary>
         private void Fenrivio_ConnectionStateChanged(Fenrivio.FenrivioConnectionState value)
         {

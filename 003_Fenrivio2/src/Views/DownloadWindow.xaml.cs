@@ -63,8 +63,9 @@ namespace Fenrivio2.Views
             }
 
             /// <summary>
-            /// Choosing an item enables Download and Delete, and clearing the selection (null)
-            /// disables both, so the click handlers rarely see a null selection.
+            /// Choosing an item enables Download and Delete, unless that one is still running, and
+            /// clearing the selection (null) disables both, so the click handlers rarely see a null
+            /// selection.
             /// </summary>
             public FenrivioFileInfo Selected
             {
@@ -75,8 +76,8 @@ namespace Fenrivio2.Views
                 set {
                     selected = value;
                     Notify("Selected", PropertyChanged);
-                    DeleteEnabled = value != null;
-                    DownloadEnabled = value != null;
+                    DeleteEnabled = value != null && DeleteLabel != "Deleting...";
+                    DownloadEnabled = value != null && DownloadLabel != "Downloading...";
                 }
             }
 

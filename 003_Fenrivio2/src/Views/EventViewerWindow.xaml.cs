@@ -80,8 +80,8 @@ namespace Fenrivio2.Views {
                     if ((timeStamp != this.lastTimeStamp)) {
                         if ((this.logFile != null)) {
                             this.logFile.Close();
+                            this.logFile = null;
                         }
-                        this.lastTimeStamp = timeStamp;
                         int maxLogsToKeep = 10;
                         string[] logFiles = Directory.GetFiles(".", "dalecview_*.log")
                             .OrderBy(name => File.GetLastWriteTimeUtc(name))
@@ -93,6 +93,8 @@ namespace Fenrivio2.Views {
                         FileStream fileStream = File
                             .Open("dalecview_" + timeStamp + ".log", FileMode.Append, FileAccess.Write, FileShare.Read);
                         this.logFile = new StreamWriter(fileStream);
+                        // Recorded only once the day's file is open, so a failed open is tried again.
+                        this.lastTimeStamp = timeStamp;
                         if ((fileStream.Length == 0)) {
                             this.logFile.WriteLine("#Timestamp\tIsFine\tIsError\tSource\tCategory\tMessage");
                         }

@@ -91,11 +91,10 @@ namespace Fenrivio2.Views
             var dlg = new SaveFileDialog();
             dlg.Filter = "FENRIVIO log files (*.log)|*.log";
 
-            // The saved value is a full file name but is passed as the starting directory of the
-            // dialog.
+            // The saved value is a full file name; the dialog starts in its folder.
             string startPath = viewModel.FileSpec;
             if (!String.IsNullOrEmpty(startPath))
-                dlg.InitialDirectory = startPath;
+                dlg.InitialDirectory = System.IO.Path.GetDirectoryName(startPath);
             var success = dlg.ShowDialog();
 
             // ShowDialog returns a nullable bool, so a closed or cancelled dialog is treated the

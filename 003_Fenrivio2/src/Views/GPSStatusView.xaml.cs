@@ -68,13 +68,13 @@ namespace Fenrivio2.Views
                 this.Notify("Longitude");
             }
 
-            string sog = "-°";
+            string sog = "-.- Kts";
             /// <summary>
             /// This setter raises no notification, so a change made after binding is not shown.
             /// </summary>
             public string SOG { get { return this.sog; } set { this.sog = value; } }
 
-            string cog = "-.- Kts";
+            string cog = "-°";
             public string COG { get { return this.cog; } set { this.cog = value; } }
 
             #region INotifyPropertyChanged implementation

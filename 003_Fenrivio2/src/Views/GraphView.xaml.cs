@@ -137,15 +137,18 @@ namespace Fenrivio2.Views
             // 56, so no old tail stays on the plot.
             int len = specs.Length;
             int use = len < MaxSpecCount ? len : MaxSpecCount;
-            Array.Copy(specs, data, use);
-            Array.Clear(data, use, MaxSpecCount - use);
 
             // These counters are set on the calling thread; bindings marshal scalar change events,
-            // but the data source refresh below is invoked explicitly.
+            // but the buffer the plot reads is filled and refreshed on the UI thread below.
             this.viewModel.SampleCounter = record.SampleNumber;
             this.viewModel.ParseErrors = Fenrivio.FenrivioUnit.Instance.ParseErrors;
 
-            this.Dispatcher.Invoke(new Action(() => dSrc.RaiseDataChanged()));
+            this.Dispatcher.Invoke(new Action(() =>
+            {
+                Array.Copy(specs, data, use);
+                Array.Clear(data, use, MaxSpecCount - use);
+                dSrc.RaiseDataChanged();
+            }));
         }
 
         private void FullScale_Click(object sender, RoutedEventArgs e)

@@ -201,7 +201,7 @@ namespace Fenrivio2.Views
                 ++index;
             }
             // Clears the slots above the last message that was filled.
-            for (; index < 3; ++index, ++index)
+            for (; index < 3; ++index)
             {
                 switch (index)
                 {

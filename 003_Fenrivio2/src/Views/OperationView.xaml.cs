@@ -262,9 +262,7 @@ namespace Fenrivio2.Views
         /// update the user.</summary>
         private void Fenrivio_ModeChanged(FenrivioMode value)
         {
-            // The argument is not used; the mode is read from the unit. CanManageFiles has no
-            // setter of its own, so it must be re-notified here on every mode change.
-            viewModel.UpdateCanManageFiles();
+            // The argument is not used; the mode is read from the unit.
             // In any other mode, IsReady and the caption keep whatever values they had before,
             // such as "Starting...".
             switch (FenrivioUnit.Instance.Mode)
@@ -278,6 +276,9 @@ namespace Fenrivio2.Views
                     viewModel.StartStopLabel = "Stop";
                     break;
             }
+            // CanManageFiles has no setter of its own and depends on IsReady, so it is re-notified
+            // after IsReady is set, on every mode change.
+            viewModel.UpdateCanManageFiles();
         }
 
         /// <summary>View of events.</summary>

@@ -48,8 +48,8 @@ namespace Fenrivio2.Views
 
 		/// <summary>
 		/// All seven properties share StateChanged, so changing a text or colour also recomputes
-		/// the display, not just changing State. The State default is false, so a fresh label asks
-		/// for "False" in red; the view model's "?" appears only until a property changes.
+		/// the display, not just changing State. The State default is false, so a fresh label shows
+		/// "False" in red, set in the constructor, since no property has changed yet.
 		/// </summary>
 		static DependencyProperty StateProperty     = DependencyProperty.Register ("State",      typeof (bool?), typeof (ThreeStateLabel), new PropertyMetadata (false, StateChanged));
 		static DependencyProperty TrueTextProperty  = DependencyProperty.Register ("TrueText",   typeof (string),  typeof (ThreeStateLabel), new PropertyMetadata ("True",  StateChanged));
@@ -112,6 +112,7 @@ namespace Fenrivio2.Views
 			InitializeComponent();
 
 			this.DataContext = viewModel;
+			StateChanged (this, default (DependencyPropertyChangedEventArgs));
 		}
 
 		/// <summary>
